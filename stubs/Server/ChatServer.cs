@@ -37,7 +37,7 @@ namespace StubServer
 
         readonly HttpListener listener = new HttpListener();
         readonly VoiceRelay relay = new VoiceRelay();
-        readonly string publish;
+        readonly string publish, publishedSha;
         readonly object gate = new object();
         readonly RandomNumberGenerator random = RandomNumberGenerator.Create();
         readonly Timer onlineTimer;
@@ -57,28 +57,29 @@ namespace StubServer
 
         public ChatServer(int port, string publish)
         {
+            // The build on offer is announced by the hash it had at start, as a release would be.
             this.publish = publish;
+            if (publish != null && File.Exists(publish)) publishedSha = Sha256(File.ReadAllBytes(publish));
             listener.Prefixes.Add("http://*:" + port + "/");
             var main = new Guild { Id = "main", Name = "Main", Owner = "", Invite = "", Public = true };
             main.Channels.Add(new Channel { Id = "general", Name = "general", Type = "text" });
             main.Channels.Add(new Channel { Id = "lounge", Name = "Lounge", Type = "voice" });
             guilds.Add(main);
-            onlineTimer = new Timer(delegate { lock (gate) CheckOnline(); });
+            onlineTimer = new Timer(delegate { lock (gate) CheckOnline(); }, null, 5000, 5000);
+            relay.Start();
         }
 
+        /// <summary>Starts answering; after Stop it answers again with everything it held.</summary>
         public void Start()
         {
             listener.Start();
-            relay.Start();
-            onlineTimer.Change(5000, 5000);
             new Thread(Accept) { IsBackground = true }.Start();
         }
 
+        /// <summary>Stops answering HTTP, as a server gone away would; the data stays.</summary>
         public void Stop()
         {
-            onlineTimer.Dispose();
-            relay.Stop();
-            listener.Close();
+            listener.Stop();
             lock (gate) Monitor.PulseAll(gate);
         }
 
@@ -140,7 +141,7 @@ namespace StubServer
         object Route(string route, Dictionary<string, object> b, HttpListenerRequest req)
         {
             if (route == "GET api/update")
-                return publish != null && File.Exists(publish) ? Obj("sha256", Sha256(File.ReadAllBytes(publish))) : Obj();
+                return publishedSha != null ? Obj("sha256", publishedSha) : Obj();
             if (route == "POST api/register") return Register(Str(b, "username"), Str(b, "password"));
             if (route == "POST api/login") return Login(Str(b, "username"), Str(b, "password"));
             string me = Authorize(req);

@@ -22,8 +22,6 @@ namespace StubServer
 
         public void Start() { new Thread(Run) { IsBackground = true }.Start(); }
 
-        public void Stop() { udp.Close(); }
-
         public void Allow(byte[] token, string user, string channel)
         {
             Drop(user);
