@@ -1105,12 +1105,12 @@ namespace AccountLogin
                 // The add box leaves room for the 140 px button plus a 10 px gap.
                 addFriend.Bounds = new Rectangle(left + Px(24), HeaderH + Px(64), mainW - Px(48) - Px(150), Px(44));
                 addButtonRect = new Rectangle(addFriend.Right + Px(10), addFriend.Top, Px(140), Px(44));
-                friendsList.Bounds = new Rectangle(left, addFriend.Bottom + Px(16), mainW, H - addFriend.Bottom - Px(16));
+                friendsList.Bounds = new Rectangle(left, addFriend.Bottom + Px(16), mainW, H - addFriend.Bottom - Px(16) - Px(36));
             }
             else
             {
                 addButtonRect = Rectangle.Empty;
-                friendsList.Bounds = new Rectangle(left, HeaderH + Px(4), mainW, H - HeaderH - Px(4));
+                friendsList.Bounds = new Rectangle(left, HeaderH + Px(4), mainW, H - HeaderH - Px(4) - Px(36));
             }
         }
 

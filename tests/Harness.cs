@@ -49,25 +49,49 @@ namespace AccountLogin.Tests
             }
         }
 
-        /// <summary>Answers the next DarkPrompt that opens: types text (if any) and presses its OK.</summary>
-        public static void AnswerPrompt(string text)
+        /// <summary>
+        /// Answers the DarkPrompts that open next, one answer each: types it (null types nothing)
+        /// and presses OK. Each entry of the result is what the box held before, and whether the
+        /// prompt was still open after OK.
+        /// </summary>
+        public static List<string> AnswerPrompts(params string[] answers)
         {
+            var seen = new List<string>();
             ThreadPool.QueueUserWorkItem(delegate
             {
-                for (int i = 0; i < 300; i++, Thread.Sleep(50))
-                {
-                    bool done = Run(() =>
+                foreach (string answer in answers)
+                    for (int i = 0; i < 200; i++, Thread.Sleep(50))
                     {
-                        var d = Application.OpenForms.OfType<DarkPrompt>().FirstOrDefault(f => f.Visible);
-                        if (d == null) return false;
-                        var box = Priv.Get<InputBox>(d, "box");
-                        if (text != null) box.Box.Text = text;
-                        Priv.Call(d, "Accept");
-                        return true;
-                    });
-                    if (done) return;
-                }
+                        bool done = Run(() =>
+                        {
+                            var d = Application.OpenForms.OfType<DarkPrompt>().FirstOrDefault(f => f.Visible);
+                            if (d == null) return false;
+                            var box = Priv.Get<InputBox>(d, "box");
+                            string before = box != null ? box.Box.Text : "";
+                            if (answer != null) box.Box.Text = answer;
+                            Priv.Call(d, "Accept");
+                            lock (seen) seen.Add(before + (d.Visible ? " (still open)" : ""));
+                            return true;
+                        });
+                        if (done) break;
+                    }
             });
+            return seen;
+        }
+
+        /// <summary>The texts of the context menu on screen; Mono lists its tool strips here.</summary>
+        public static List<ToolStripItem> MenuItems()
+        {
+            var strips = (List<WeakReference>)typeof(ToolStripManager).GetField("toolstrips", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+            return Run(() => strips.Select(w => w.Target).OfType<ContextMenuStrip>().Where(m => m.Visible && !m.IsDisposed)
+                .SelectMany(m => m.Items.Cast<ToolStripItem>()).ToList());
+        }
+
+        /// <summary>Clicks an item of the context menu on screen, waiting for any prompt it opens to close.</summary>
+        public static void ClickMenu(string text)
+        {
+            ToolStripItem item = MenuItems().First(i => i.Text == text);
+            Do(() => { item.PerformClick(); if (item.Owner.Visible) ((ToolStripDropDown)item.Owner).Close(); });
         }
     }
 
