@@ -91,7 +91,8 @@ namespace AccountLogin.Tests
         public static void ClickMenu(string text)
         {
             ToolStripItem item = MenuItems().First(i => i.Text == text);
-            Do(() => { item.PerformClick(); if (item.Owner.Visible) ((ToolStripDropDown)item.Owner).Close(); });
+            var menu = (ToolStripDropDown)item.Owner;
+            Do(() => { item.PerformClick(); if (!menu.IsDisposed && menu.Visible) menu.Close(); });
         }
     }
 
