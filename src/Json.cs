@@ -43,7 +43,8 @@ namespace AccountLogin
 
         public static bool Bool(Dictionary<string, object> d, string key)
         {
-            return Get(d, key) is bool && (bool)Get(d, key);
+            object v = Get(d, key);
+            return v is bool && (bool)v;
         }
 
         public static List<string> Strings(object list)
