@@ -8,8 +8,6 @@ namespace AccountLogin.Tests
 {
     public class FriendsAndServersTests
     {
-        static string Toast(ChatView c) { return App.Toast(c); }
-
         static List<FriendInfo> Friends(ChatView c) { return Ui.Run(() => new List<FriendInfo>(Priv.Get<List<FriendInfo>>(c, "friends"))); }
 
         static GuildInfo Guild(ChatView c, string id) { return Ui.Run(() => (GuildInfo)Priv.Call(c, "FindGuild", id)); }
@@ -53,7 +51,7 @@ namespace AccountLogin.Tests
                     Ui.Do(() => Priv.Call(a, "ShowFriends", "add"));
                     InputBox box = Priv.Get<InputBox>(a, "addFriend");
                     Ui.Do(() => { box.Box.Text = "  "; Priv.Call(a, "SendFriendRequest"); });
-                    Assert.Equal("", Toast(a));
+                    Assert.Equal("", App.Toast(a));
                     Ui.Do(() => { box.Box.Text = "nobody"; Priv.Call(a, "SendFriendRequest"); });
                     Ui.WaitFor(() => Priv.Get<string>(a, "toast") == "There's no user named nobody.", "the server's error");
                     Ui.Do(() => { box.Box.Text = "bob"; Priv.Call(a, "SendFriendRequest"); });
