@@ -414,7 +414,7 @@ namespace AccountLogin
                 int n; unread.TryGetValue(m.Conv, out n); unread[m.Conv] = n + 1;
                 if (m.Conv.StartsWith("dm:", StringComparison.Ordinal)) Flash();
             }
-            if (live && m.From != Me && m.Conv.StartsWith("dm:", StringComparison.Ordinal) && !IsAppActive()) Flash();
+            if (m.Conv == current && live && m.From != Me && m.Conv.StartsWith("dm:", StringComparison.Ordinal) && !IsAppActive()) Flash();
             RebuildSide();
         }
 
@@ -1306,6 +1306,8 @@ namespace AccountLogin
                 if (voice != null) { VoiceClient old = voice; voice = null; Task.Run(delegate { old.Dispose(); }); }
                 voiceTimer.Dispose();
                 uiTimer.Dispose();
+                titleFont.Dispose(); smallFont.Dispose(); tabFont.Dispose(); avatarFont.Dispose();
+                nameFont.Dispose(); smallBold.Dispose(); hashFont.Dispose();
             }
             base.Dispose(disposing);
         }

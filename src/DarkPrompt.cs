@@ -187,8 +187,9 @@ namespace AccountLogin
         public static void ShowCopy(IWin32Window owner, float scale, string title, string text, string value)
         {
             using (var d = new DarkPrompt(scale, title, text, true, "", value, true, "Copy", false))
-                if (d.ShowDialog(owner) == DialogResult.OK)
-                    try { Clipboard.SetText(value); } catch { }
+                // A failed copy shows the dialog again, so the code is not lost.
+                while (d.ShowDialog(owner) == DialogResult.OK)
+                    try { Clipboard.SetText(value); return; } catch { }
         }
     }
 }

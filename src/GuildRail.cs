@@ -251,7 +251,7 @@ namespace AccountLogin
 
         protected override void Dispose(bool disposing)
         {
-            if (disposing) tip.Dispose();
+            if (disposing) { tip.Dispose(); initialsFont.Dispose(); badgeFont.Dispose(); }
             base.Dispose(disposing);
         }
     }

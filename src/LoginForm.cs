@@ -494,6 +494,7 @@ namespace AccountLogin
                         g.SetClip(whole, CombineMode.Intersect);
                         g.FillRectangle(sw, seg);
                         g.Clip = oldClip;
+                        oldClip.Dispose();
                     }
 
                     // A little stripe under the logo, like a rule.

@@ -17,7 +17,7 @@ namespace AccountLogin {
         private List<Msg> msgs = new List<Msg>();
         private readonly List<Row> rows = new List<Row>();
         private readonly Font textFont, nameFont, timeFont, introFont, avatarFont;
-        private int scroll, contentH, hoverRow = -1;
+        private int scroll, contentH, shownH, hoverRow = -1;
         private bool requestedOlder;
 
         public MessageView(float scale) {
@@ -227,9 +227,10 @@ namespace AccountLogin {
         }
 
         protected override void OnResize(EventArgs e) {
-            // The bottom check runs before base.OnResize because Height changes during the resize,
-            // and the check must use the height the user was looking at.
-            bool atBottom = AtBottom;
+            // Height is already the new value here, so the bottom check uses the height from the
+            // last resize, the one the user was looking at.
+            bool atBottom = scroll >= contentH - shownH - Px(40);
+            shownH = Height;
             base.OnResize(e);
             // OnResize can fire while the base Control is still being built, before the
             // constructor assigns the fonts. Relayout would then measure with a null font.
