@@ -60,6 +60,12 @@ namespace AccountLogin
             using (var p = new Pen(edge)) using (var path = Theme.Rounded(r, Px(6))) g.DrawPath(p, path);
         }
 
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing) Box.Font.Dispose();
+            base.Dispose(disposing);
+        }
+
         /// <summary>
         /// The placeholder is painted over the TextBox's own paint, so it stays while the empty
         /// field has the caret.

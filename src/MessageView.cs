@@ -240,6 +240,11 @@ namespace AccountLogin {
             ClampScroll();
         }
 
+        protected override void Dispose(bool disposing) {
+            if (disposing) { textFont.Dispose(); nameFont.Dispose(); timeFont.Dispose(); introFont.Dispose(); avatarFont.Dispose(); }
+            base.Dispose(disposing);
+        }
+
         private class Row {
             public Msg M;
             public bool Head;
