@@ -527,7 +527,7 @@ namespace AccountLogin
                 // IPv4 is preferred, and the first address is used if there is none. An empty
                 // result makes the indexer throw, which the catch below reports as a lookup
                 // failure.
-                IPAddress address = Array.Find(addresses, delegate(IPAddress a) { return a.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork; })
+                IPAddress address = Array.Find(addresses, delegate(IPAddress a) { return a.AddressFamily == AddressFamily.InterNetwork; })
                     ?? addresses[0];
                 endpoint = new IPEndPoint(address, (int)Json.Long(r.Data, "port"));
             }

@@ -39,7 +39,7 @@ namespace AccountLogin
             ShowInTaskbar = false;
             KeyPreview = true;
             // Every size comes from Px, so automatic scaling would size things twice.
-            AutoScaleMode = System.Windows.Forms.AutoScaleMode.None;
+            AutoScaleMode = AutoScaleMode.None;
             BackColor = Color.FromArgb(24, 24, 26);
             SetStyle(ControlStyles.UserPaint | ControlStyles.AllPaintingInWmPaint
                      | ControlStyles.OptimizedDoubleBuffer, true);

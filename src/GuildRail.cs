@@ -53,19 +53,19 @@ namespace AccountLogin
         /// Keys are "home", then each guild Id in list order, then "add". At scale 1, home sits at
         /// y=12, the first guild at 80 (48 plus a 20 gap), and each next guild 56 lower.
         /// </summary>
-        private System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<string, Rectangle>> IconLayout()
+        private List<KeyValuePair<string, Rectangle>> IconLayout()
         {
-            var items = new List<System.Collections.Generic.KeyValuePair<string, Rectangle>>();
+            var items = new List<KeyValuePair<string, Rectangle>>();
             int x = (Width - Size48) / 2;
             int y = Px(12f);
-            items.Add(new System.Collections.Generic.KeyValuePair<string, Rectangle>("home", new Rectangle(x, y, Size48, Size48)));
+            items.Add(new KeyValuePair<string, Rectangle>("home", new Rectangle(x, y, Size48, Size48)));
             y += Size48 + Px(20f);
             foreach (var g in Guilds)
             {
-                items.Add(new System.Collections.Generic.KeyValuePair<string, Rectangle>(g.Id, new Rectangle(x, y, Size48, Size48)));
+                items.Add(new KeyValuePair<string, Rectangle>(g.Id, new Rectangle(x, y, Size48, Size48)));
                 y += Size48 + Px(8f);
             }
-            items.Add(new System.Collections.Generic.KeyValuePair<string, Rectangle>("add", new Rectangle(x, y, Size48, Size48)));
+            items.Add(new KeyValuePair<string, Rectangle>("add", new Rectangle(x, y, Size48, Size48)));
             return items;
         }
 

@@ -835,7 +835,7 @@ namespace AccountLogin
             {
                 if (u.Length == 0 || p.Length == 0) { ShowStatus("Enter your username and password.", StatusError); return; }
                 SetBusy(true);
-                ApiResult r = await api.PostAsync("api/login", new System.Collections.Generic.Dictionary<string, object> { { "username", u }, { "password", p } });
+                ApiResult r = await api.PostAsync("api/login", new Dictionary<string, object> { { "username", u }, { "password", p } });
                 SetBusy(false);
                 // After a failed login the password is cleared and refocused, and the server's
                 // error text is shown as it is.
@@ -854,7 +854,7 @@ namespace AccountLogin
                 if (p.Length < 6) { ShowStatus("Password must be at least 6 characters.", StatusError); return; }
                 if (p != confirm.Box.Text) { ShowStatus("Passwords don't match.", StatusError); return; }
                 SetBusy(true);
-                ApiResult r = await api.PostAsync("api/register", new System.Collections.Generic.Dictionary<string, object> { { "username", u }, { "password", p } });
+                ApiResult r = await api.PostAsync("api/register", new Dictionary<string, object> { { "username", u }, { "password", p } });
                 SetBusy(false);
                 if (!r.Ok) { ShowStatus(r.Error, StatusError); return; }
                 SetMode(Mode.Login);
