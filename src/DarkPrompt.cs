@@ -100,7 +100,7 @@ namespace AccountLogin
                 hot == "cancel" ? Theme.Text : Theme.Muted,
                 TextFormatFlags.HorizontalCenter | TextFormatFlags.NoPrefix | TextFormatFlags.VerticalCenter);
 
-            Color okBg = danger ? (hot == "ok" ? Color.FromArgb(220, 50, 50) : Color.FromArgb(180, 40, 40))
+            Color okBg = danger ? (hot == "ok" ? Theme.Accent : Color.FromArgb(180, 40, 40))
                                 : (hot == "ok" ? Theme.Accent : Color.FromArgb(170, 50, 50));
             using (var b = new SolidBrush(okBg))
             using (var path = Theme.Rounded(okRect, Px(4f)))

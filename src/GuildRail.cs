@@ -183,7 +183,7 @@ namespace AccountLogin
                 // Separator under Home
                 if (id == "home")
                 {
-                    using (var b = new SolidBrush(Color.FromArgb(40, 40, 44)))
+                    using (var b = new SolidBrush(Theme.Line))
                         g.FillRectangle(b, r.X + Px(10f), r.Bottom + Px(9f), r.Width - Px(20f), Px(2f));
                 }
             }

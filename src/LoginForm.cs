@@ -227,8 +227,8 @@ namespace AccountLogin
             // early return prevents a null reference.
             if (titleFont == null) return;       // fires during construction before fonts exist
             int W = ClientSize.Width, H = ClientSize.Height;
-            closeRect = new Rectangle(W - Px(46), 0, Px(46), Px(34));
-            minRect = new Rectangle(W - Px(92), 0, Px(46), Px(34));
+            closeRect = new Rectangle(W - Px(46), 0, Px(46), TitleH);
+            minRect = new Rectangle(W - Px(92), 0, Px(46), TitleH);
             if (mode == Mode.Chat)
             {
                 if (chat != null) chat.Bounds = new Rectangle(ResizeBorder, TitleH, W - ResizeBorder * 2, H - TitleH - ResizeBorder);

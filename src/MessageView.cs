@@ -140,8 +140,7 @@ namespace AccountLogin {
                 TextRenderer.DrawText(g, IntroTitle, introFont, new Point(Px(20), y), Theme.Text,
                     TextFormatFlags.NoPrefix);
                 TextRenderer.DrawText(g, IntroText, textFont, new Rectangle(Px(22), y + Px(40),
-                    Width - Px(44), Px(40)), Theme.Muted, TextFormatFlags.NoPrefix
-                    | TextFormatFlags.TextBoxControl | TextFormatFlags.WordBreak);
+                    Width - Px(44), Px(40)), Theme.Muted, TextFlags);
                 using (Pen pen = new Pen(Theme.Line)) {
                     g.DrawLine(pen, Px(20), y + Px(80), Width - Px(20), y + Px(80));
                 }
