@@ -348,9 +348,8 @@ namespace AccountLogin
             }
             if (voiceChannel != null && voice != null)
             {
-                bool iAmIn;
                 List<string> got;
-                iAmIn = voiceMembers.TryGetValue(voiceChannel, out got) && got.Exists(delegate(string n) { return string.Equals(n, Me, StringComparison.OrdinalIgnoreCase); });
+                bool iAmIn = voiceMembers.TryGetValue(voiceChannel, out got) && got.Exists(delegate(string n) { return string.Equals(n, Me, StringComparison.OrdinalIgnoreCase); });
                 // This leaves the voice channel when the channel is gone, or when the server's
                 // member list has not included us for more than 4 seconds after joining. The grace
                 // period covers syncs that were sent before the server recorded the join.
@@ -561,17 +560,14 @@ namespace AccountLogin
 
         private void LeaveVoice(bool tellServer)
         {
-            bool wasIn;
-            {
-                wasIn = voiceChannel != null;
-                VoiceClient old = voice;
-                voice = null;
-                voiceChannel = null;
-                voiceTimer.Stop();
-                // The old client is disposed on the thread pool. Fields are cleared first, so a
-                // late event from it fails the voice == c test.
-                if (old != null) Task.Run(delegate { old.Dispose(); }); // keep the UI thread free
-            }
+            bool wasIn = voiceChannel != null;
+            VoiceClient old = voice;
+            voice = null;
+            voiceChannel = null;
+            voiceTimer.Stop();
+            // The old client is disposed on the thread pool. Fields are cleared first, so a
+            // late event from it fails the voice == c test.
+            if (old != null) Task.Run(delegate { old.Dispose(); }); // keep the UI thread free
             // The leave request is fire-and-forget, and it is only sent if we were actually in a
             // channel.
             if (wasIn && tellServer) api.PostAsync("api/voice/leave", new Dictionary<string, object>());
