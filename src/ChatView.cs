@@ -793,12 +793,12 @@ namespace AccountLogin
         private void RebuildRail()
         {
             var entries = new List<GuildRail.Entry>();
-            foreach (var gg in guilds)
+            foreach (var g in guilds)
             {
                 bool un = false;
                 // A guild is marked unread if any of its text channels has an unread entry.
-                foreach (var c in gg.Channels) if (c.Type == "text" && unread.ContainsKey("ch:" + c.Id)) un = true;
-                entries.Add(new GuildRail.Entry { Id = gg.Id, Name = gg.Name, Unread = un });
+                foreach (var c in g.Channels) if (c.Type == "text" && unread.ContainsKey("ch:" + c.Id)) un = true;
+                entries.Add(new GuildRail.Entry { Id = g.Id, Name = g.Name, Unread = un });
             }
             int incoming = 0;
             // The Home badge on the rail adds up DM unread counts and incoming friend requests.
@@ -1018,7 +1018,7 @@ namespace AccountLogin
             ApiResult r = await api.PostAsync("api/guilds", body);
             if (!running || IsDisposed) return;
             if (r.Status == 401) { Expire(); return; }
-            // The id is read before the Ok check, because the failure path above also uses it.
+            // The id is read before the Ok check, because the failure path below also uses it.
             string id = Json.Str(r.Data, "id");
             if (!r.Ok)
             {

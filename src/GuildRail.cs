@@ -47,7 +47,7 @@ namespace AccountLogin
         /// Each value is rounded on its own. At 1.25, Px(48)=60 and Px(12)=15.
         /// </summary>
         private int Px(float v) { return (int)Math.Round(v * S); }
-        private int Size48 { get { return Px(48f); } }
+        private int IconSize { get { return Px(48f); } }
 
         /// <summary>
         /// Keys are "home", then each guild Id in list order, then "add". At scale 1, home sits at
@@ -56,16 +56,16 @@ namespace AccountLogin
         private List<KeyValuePair<string, Rectangle>> IconLayout()
         {
             var items = new List<KeyValuePair<string, Rectangle>>();
-            int x = (Width - Size48) / 2;
+            int x = (Width - IconSize) / 2;
             int y = Px(12f);
-            items.Add(new KeyValuePair<string, Rectangle>("home", new Rectangle(x, y, Size48, Size48)));
-            y += Size48 + Px(20f);
+            items.Add(new KeyValuePair<string, Rectangle>("home", new Rectangle(x, y, IconSize, IconSize)));
+            y += IconSize + Px(20f);
             foreach (var g in Guilds)
             {
-                items.Add(new KeyValuePair<string, Rectangle>(g.Id, new Rectangle(x, y, Size48, Size48)));
-                y += Size48 + Px(8f);
+                items.Add(new KeyValuePair<string, Rectangle>(g.Id, new Rectangle(x, y, IconSize, IconSize)));
+                y += IconSize + Px(8f);
             }
-            items.Add(new KeyValuePair<string, Rectangle>("add", new Rectangle(x, y, Size48, Size48)));
+            items.Add(new KeyValuePair<string, Rectangle>("add", new Rectangle(x, y, IconSize, IconSize)));
             return items;
         }
 
@@ -132,7 +132,7 @@ namespace AccountLogin
                 }
 
                 // Icon
-                float rad = sel || hot ? Px(16f) : Size48 / 2f;
+                float rad = sel || hot ? Px(16f) : IconSize / 2f;
                 Color c = id == "home"
                     ? (sel || hot ? Theme.Accent : Color.FromArgb(36, 36, 40))
                     : id == "add"
@@ -169,14 +169,14 @@ namespace AccountLogin
                 {
                     string txt = HomeBadge > 99 ? "99+" : HomeBadge.ToString();
                     // The badge hangs 4 px past the icon's bottom-right corner.
-                    Rectangle b2 = new Rectangle(r.Right - Px(18f), r.Bottom - Px(18f), Px(22f), Px(22f));
+                    Rectangle badge = new Rectangle(r.Right - Px(18f), r.Bottom - Px(18f), Px(22f), Px(22f));
                     // A ring in the rail colour, 3 px wider all round, separates the badge from
                     // the icon it overlaps.
                     using (var ring = new SolidBrush(BackColor))
-                        g.FillEllipse(ring, b2.X - Px(3f), b2.Y - Px(3f), b2.Width + Px(6f), b2.Height + Px(6f));
+                        g.FillEllipse(ring, badge.X - Px(3f), badge.Y - Px(3f), badge.Width + Px(6f), badge.Height + Px(6f));
                     using (var red = new SolidBrush(Color.FromArgb(240, 71, 71)))
-                        g.FillEllipse(red, b2);
-                    TextRenderer.DrawText(g, txt, badgeFont, b2, Color.White,
+                        g.FillEllipse(red, badge);
+                    TextRenderer.DrawText(g, txt, badgeFont, badge, Color.White,
                         TextFormatFlags.HorizontalCenter | TextFormatFlags.NoPrefix | TextFormatFlags.VerticalCenter);
                 }
 

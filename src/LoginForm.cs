@@ -541,8 +541,8 @@ namespace AccountLogin
             }
 
             // X that turns a quarter while it opens.
-            int c2 = 140 + (int)(115 * closeT);
-            using (Pen p = new Pen(Color.FromArgb(c2, c2, c2), 1.6f * S) { StartCap = LineCap.Round, EndCap = LineCap.Round })
+            int closeBright = 140 + (int)(115 * closeT);
+            using (Pen p = new Pen(Color.FromArgb(closeBright, closeBright, closeBright), 1.6f * S) { StartCap = LineCap.Round, EndCap = LineCap.Round })
             {
                 float cx = closeRect.X + closeRect.Width / 2f, cy = closeRect.Y + closeRect.Height / 2f;
                 float s = (5.5f + closeT * 0.8f) * S;
